@@ -1,0 +1,2 @@
+using ColossalFramework;
+namespace MetroTrainThroughMod { public static class NetConnectionClassPatch { public static void Postfix(NetInfo __instance, ref ItemClass __result) { if (TransportToolPatch.ActiveTransportClass != null && __instance != null && __instance.m_class != null) { var ss = __instance.m_class.m_subService; if (ss == ItemClass.SubService.PublicTransportMetro || ss == ItemClass.SubService.PublicTransportTrain) { __result = TransportToolPatch.ActiveTransportClass; } } } } }
