@@ -36,7 +36,6 @@ threading.OnAfterSimulationTick();
 Console.WriteLine($"12. Post-load refresh: node {City.MeetingNode} after tick 1: {afterTick1}; lines refreshed after tick 3: " +
     string.Join(", ", Singleton<TransportManager>.instance.m_updatedLines));
 
-nodes[City.MeetingNode].m_flags = NetNode.Flags.Created | NetNode.Flags.End;
 ((TrainTrackBaseAI)city.TrainTrack.m_netAI).UpdateNodeFlags(City.MeetingNode, ref nodes[City.MeetingNode]);
 Console.WriteLine($"5. Node flags: Train Track AI UpdateNodeFlags on node {City.MeetingNode} (a train and a metro segment): {nodes[City.MeetingNode].m_flags}");
 
