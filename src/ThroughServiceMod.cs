@@ -266,6 +266,9 @@ namespace MetroTrainThroughMod
     public static class NetToolClassSwapPatch
     {
         private static int depth;
+        // The simulation thread and the main thread call the tool at the same time, so the count
+        // changes together with the swap or restore under this lock.
+        private static readonly object sync = new object();
 
         public static void Prefix(NetTool __instance, out bool __state)
         {
@@ -277,15 +280,18 @@ namespace MetroTrainThroughMod
             {
                 // Only the outermost entry swaps and only the last exit restores, so nested or
                 // overlapping tool calls do not swap again midway or restore too early.
-                depth++;
-                if (depth == 1)
+                lock (sync)
                 {
-                    // The stored original is preferred over m_connectionClass, because that field
-                    // may already hold a swapped class.
-                    ItemClass originalClass = ThroughHelper.GetOriginalConnectionClass(__instance.m_prefab);
-                    if (originalClass != null)
+                    depth++;
+                    if (depth == 1)
                     {
-                        ThroughHelper.SwapOppositeRailConnectionClass(subService, originalClass);
+                        // The stored original is preferred over m_connectionClass, because that field
+                        // may already hold a swapped class.
+                        ItemClass originalClass = ThroughHelper.GetOriginalConnectionClass(__instance.m_prefab);
+                        if (originalClass != null)
+                        {
+                            ThroughHelper.SwapOppositeRailConnectionClass(subService, originalClass);
+                        }
                     }
                 }
                 __state = true;
@@ -301,13 +307,16 @@ namespace MetroTrainThroughMod
         {
             if (__state)
             {
-                depth--;
-                if (depth <= 0)
+                lock (sync)
                 {
-                    // Clamped to zero so that an extra finalizer call cannot leave the count
-                    // negative and block the next swap.
-                    depth = 0;
-                    ThroughHelper.RestoreAllRailConnectionClasses();
+                    depth--;
+                    if (depth <= 0)
+                    {
+                        // Clamped to zero so that an extra finalizer call cannot leave the count
+                        // negative and block the next swap.
+                        depth = 0;
+                        ThroughHelper.RestoreAllRailConnectionClasses();
+                    }
                 }
             }
         }
@@ -316,6 +325,7 @@ namespace MetroTrainThroughMod
     public static class TransportToolClassSwapPatch
     {
         private static int depth;
+        private static readonly object sync = new object();
 
         // Temporarily swaps the rail connection classes while the Transport Tool is used
         // with a train or metro prefab; the finalizer restores the originals.
@@ -327,10 +337,13 @@ namespace MetroTrainThroughMod
             ItemClass.SubService subService = __instance.m_prefab.m_class.m_subService;
             if (subService == ItemClass.SubService.PublicTransportTrain || subService == ItemClass.SubService.PublicTransportMetro)
             {
-                depth++;
-                if (depth == 1)
+                lock (sync)
                 {
-                    ThroughHelper.SwapRailConnectionClassForTransportTool(subService);
+                    depth++;
+                    if (depth == 1)
+                    {
+                        ThroughHelper.SwapRailConnectionClassForTransportTool(subService);
+                    }
                 }
                 __state = true;
             }
@@ -340,11 +353,14 @@ namespace MetroTrainThroughMod
         {
             if (__state)
             {
-                depth--;
-                if (depth <= 0)
+                lock (sync)
                 {
-                    depth = 0;
-                    ThroughHelper.RestoreAllRailConnectionClasses();
+                    depth--;
+                    if (depth <= 0)
+                    {
+                        depth = 0;
+                        ThroughHelper.RestoreAllRailConnectionClasses();
+                    }
                 }
             }
         }

@@ -25,6 +25,16 @@ public class MetroTrainThroughTests
 
     private void Load() => loader.OnLevelLoaded(LoadMode.LoadGame);
 
+    // The game calls the tool's GUI method on its main thread while the simulation thread steps it.
+    private static int FewestWhileTheGuiRuns(Action onToolGUI, Func<int> simulationStep)
+    {
+        var gui = new Thread(() => { for (int i = 0; i < 1000000; i++) onToolGUI(); });
+        gui.Start();
+        int fewest = int.MaxValue;
+        while (gui.IsAlive) fewest = Math.Min(fewest, simulationStep());
+        return fewest;
+    }
+
     [Fact]
     public void TheGameListsTheMod()
     {
@@ -95,6 +105,9 @@ public class MetroTrainThroughTests
         NetToolClassSwapPatch.Finalizer(outerCall);
         Assert.Same(city.MetroGroundTrack.m_class, city.MetroGroundTrack.m_connectionClass);
 
+        Assert.Equal(2, FewestWhileTheGuiRuns(tool.OnToolGUI, () => { tool.SimulationStep(); return tool.m_connectableNets.Count; }));
+        Assert.Same(city.MetroGroundTrack.m_class, city.MetroGroundTrack.m_connectionClass);
+
         // The game's connection check throws on a net without a class.
         PrefabCollection<NetInfo>.InitializePrefabs(new NetInfo { name = "Broken" });
         Assert.Throws<NullReferenceException>(tool.SimulationStep);
@@ -119,6 +132,7 @@ public class MetroTrainThroughTests
         Assert.Same(city.MetroClass, city.TrainTrack.m_connectionClass);
         Assert.Same(city.MetroGroundTrack.m_class, city.MetroGroundTrack.m_connectionClass);
         TransportToolClassSwapPatch.Finalizer(state);
+        Assert.Equal(3, FewestWhileTheGuiRuns(tool.OnToolGUI, () => { tool.SimulationStep(); return tool.m_connectableNets.Count; }));
     }
 
     [Fact]
