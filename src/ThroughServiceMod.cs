@@ -13,7 +13,7 @@ using UnityEngine;
 namespace MetroTrainThroughMod
 {
     // =======================================================================
-    // 1. МЕТАДАННЫЕ МОДА
+    // МЕТАДАННЫЕ МОДА
     // =======================================================================
     public class ModInfo : IUserMod
     {
@@ -35,7 +35,7 @@ namespace MetroTrainThroughMod
     }
 
     // =======================================================================
-    // 2. ПАТЧЕР ГАРМОНИИ И КАРТА ПРЯМЫХ ССЫЛОК
+    // ПАТЧЕР ГАРМОНИИ И КАРТА ПРЯМЫХ ССЫЛОК
     // =======================================================================
     public static class Patcher
     {
@@ -51,7 +51,7 @@ namespace MetroTrainThroughMod
 
             var harmony = new Harmony(HarmonyId);
 
-            // 1. Патч гибкой проверки совместимости лежней: NetAI.CanConnectTo
+            // Патч гибкой проверки совместимости лежней: NetAI.CanConnectTo
             var canConnectTrans = new HarmonyMethod(typeof(TrackCanConnectToPatch).GetMethod("Prefix"));
             // Only overloads of the form CanConnectTo(NetInfo) that return bool are matched.
             var otherParam = new Type[] { typeof(NetInfo) };
@@ -83,7 +83,7 @@ namespace MetroTrainThroughMod
                 }
             }
 
-            // 2. Патч TrainTrackBaseAI.UpdateNodeFlags (флаги изгиба / развязки узла)
+            // Патч TrainTrackBaseAI.UpdateNodeFlags (флаги изгиба / развязки узла)
             try
             {
                 var updateNodeFlagsMethod = AccessTools.Method(typeof(TrainTrackBaseAI), "UpdateNodeFlags");
@@ -97,7 +97,7 @@ namespace MetroTrainThroughMod
                 UnityEngine.Debug.LogError("[MetroTrainThroughMod] UpdateNodeFlags patch error: " + ex);
             }
 
-            // 3. Временная подмена m_connectionClass внутри самого NetTool
+            // Временная подмена m_connectionClass внутри самого NetTool
             try
             {
                 var tools = new[] { "SimulationStep", "OnToolUpdate", "OnToolGUI" };
@@ -116,7 +116,7 @@ namespace MetroTrainThroughMod
                 UnityEngine.Debug.LogError("[MetroTrainThroughMod] NetTool patch error: " + ex);
             }
 
-            // 3b. Патч TransportTool: на время работы транспортного инструмента (поезд/метро)
+            // Патч TransportTool: на время работы транспортного инструмента (поезд/метро)
             // временно подменяем Connection Class у путей.
             try
             {
@@ -136,7 +136,7 @@ namespace MetroTrainThroughMod
                 UnityEngine.Debug.LogError("[MetroTrainThroughMod] TransportTool patch error: " + ex);
             }
 
-            // 4. Патч NetInfo.Lane.CheckType Postfix: запросы для поездов принимают полосы метро
+            // Патч NetInfo.Lane.CheckType Postfix: запросы для поездов принимают полосы метро
             try
             {
                 var checkTypeMethods = typeof(NetInfo.Lane).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
@@ -165,7 +165,7 @@ namespace MetroTrainThroughMod
                 UnityEngine.Debug.LogError("[MetroTrainThroughMod] Lane.CheckType patch error: " + ex);
             }
 
-            // 5. Патч TrainAI.SimulationStep: обрабатывает ещё не обработанные сегменты
+            // Патч TrainAI.SimulationStep: обрабатывает ещё не обработанные сегменты
             // на пути ведущего вагона и у его целевого узла.
             try
             {
@@ -261,7 +261,7 @@ namespace MetroTrainThroughMod
     }
 
     // =======================================================================
-    // 3. ПАТЧИ ИНСТРУМЕНТОВ (Временно подменяют m_connectionClass инструменту)
+    // ПАТЧИ ИНСТРУМЕНТОВ (Временно подменяют m_connectionClass инструменту)
     // =======================================================================
     public static class NetToolClassSwapPatch
     {
@@ -410,7 +410,7 @@ namespace MetroTrainThroughMod
     }
 
     // =======================================================================
-    // 4. ПАТЧИ ДВИЖЕНИЯ, РЕСУРСА И МАГНИТА (Pathfinding & Snapping)
+    // ПАТЧИ ДВИЖЕНИЯ, РЕСУРСА И МАГНИТА (Pathfinding & Snapping)
     // =======================================================================
     public static class TrainSimulationStepPatch
     {
@@ -570,7 +570,7 @@ namespace MetroTrainThroughMod
     }
 
     // =======================================================================
-    // 5. ПОМОЩНИК ТОПОЛОГИИ И СОСТАВ ССЫЛОК
+    // ПОМОЩНИК ТОПОЛОГИИ И СОСТАВ ССЫЛОК
     // =======================================================================
     public static class ThroughHelper
     {
@@ -841,7 +841,7 @@ namespace MetroTrainThroughMod
     }
 
     // =======================================================================
-    // 6. ЗАГРУЗЧИК И ТРЕД
+    // ЗАГРУЗЧИК И ТРЕД
     // =======================================================================
     public class ThroughServiceLoader : LoadingExtensionBase
     {
