@@ -52,7 +52,7 @@ namespace MetroTrainThroughMod
             var harmony = new Harmony(HarmonyId);
 
             // Патч гибкой проверки совместимости лежней: NetAI.CanConnectTo
-            var canConnectTrans = new HarmonyMethod(typeof(TrackCanConnectToPatch).GetMethod("Prefix"));
+            var canConnectPrefix = new HarmonyMethod(typeof(TrackCanConnectToPatch).GetMethod("Prefix"));
             // Only overloads of the form CanConnectTo(NetInfo) that return bool are matched.
             var otherParam = new Type[] { typeof(NetInfo) };
 
@@ -75,7 +75,7 @@ namespace MetroTrainThroughMod
                             var method = type.GetMethod("CanConnectTo", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, otherParam, null);
                             if (method != null && method.ReturnType == typeof(bool))
                             {
-                                harmony.Patch(method, prefix: canConnectTrans);
+                                harmony.Patch(method, prefix: canConnectPrefix);
                             }
                         }
                         catch { }
@@ -145,18 +145,18 @@ namespace MetroTrainThroughMod
                 foreach (var method in checkTypeMethods)
                 {
                     var pars = method.GetParameters();
-                    // The one- and two-parameter overloads share Postfix1, which reads only the
+                    // The one- and two-parameter overloads share Postfix, which reads only the
                     // first argument.
                     if ((pars.Length == 1 && pars[0].ParameterType == typeof(VehicleInfo.VehicleType)) ||
                         (pars.Length == 2 && pars[0].ParameterType == typeof(VehicleInfo.VehicleType)))
                     {
-                        harmony.Patch(method, postfix: new HarmonyMethod(typeof(LaneCheckTypePatch).GetMethod("Postfix1")));
+                        harmony.Patch(method, postfix: new HarmonyMethod(typeof(LaneCheckTypePatch).GetMethod("Postfix")));
                     }
                     else if (pars.Length == 3 &&
                         pars[0].ParameterType == typeof(VehicleInfo.VehicleType) &&
                         pars[1].ParameterType == typeof(VehicleInfo.VehicleCategoryPart1))
                     {
-                        harmony.Patch(method, postfix: new HarmonyMethod(typeof(LaneCheckTypePatch).GetMethod("Postfix3")));
+                        harmony.Patch(method, postfix: new HarmonyMethod(typeof(LaneCheckTypePatch).GetMethod("PostfixWithCategory")));
                     }
                 }
             }
@@ -473,7 +473,7 @@ namespace MetroTrainThroughMod
         /// Postfix only widens the result: a true result is never turned false. A train query is
         /// also accepted by any lane that allows metro.
         /// </summary>
-        public static void Postfix1(NetInfo.Lane __instance, VehicleInfo.VehicleType __0, ref bool __result)
+        public static void Postfix(NetInfo.Lane __instance, VehicleInfo.VehicleType __0, ref bool __result)
         {
             if (__result || __instance == null) return;
             if ((__0 & VehicleInfo.VehicleType.Train) != VehicleInfo.VehicleType.None &&
@@ -484,10 +484,10 @@ namespace MetroTrainThroughMod
         }
 
         /// <summary>
-        /// Same as Postfix1, but the query's category must also include ThroughLaneCategory, which
+        /// Same as Postfix, but the query's category must also include ThroughLaneCategory, which
         /// ApplyToNetInfo adds to the metro lanes it opens to trains.
         /// </summary>
-        public static void Postfix3(NetInfo.Lane __instance, VehicleInfo.VehicleType __0, VehicleInfo.VehicleCategoryPart1 __1, ref bool __result)
+        public static void PostfixWithCategory(NetInfo.Lane __instance, VehicleInfo.VehicleType __0, VehicleInfo.VehicleCategoryPart1 __1, ref bool __result)
         {
             if (__result || __instance == null) return;
             if ((__0 & VehicleInfo.VehicleType.Train) != VehicleInfo.VehicleType.None &&
