@@ -56,8 +56,7 @@ namespace MetroTrainThroughMod
             // Only overloads of the form CanConnectTo(NetInfo) that return bool are matched.
             var otherParam = new Type[] { typeof(NetInfo) };
 
-            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (var assembly in assemblies)
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Type[] types;
                 // GetTypes can throw for assemblies whose dependencies cannot be loaded. Such an
@@ -428,8 +427,8 @@ namespace MetroTrainThroughMod
             // m_nextPathUnit are not visited here.
             if (path != 0 && path < 262144)
             {
-                PathUnit pathUnit = Singleton<PathManager>.instance.m_pathUnits.m_buffer[(int)path];
-                int count = (int)pathUnit.m_positionCount;
+                PathUnit pathUnit = Singleton<PathManager>.instance.m_pathUnits.m_buffer[path];
+                int count = pathUnit.m_positionCount;
                 for (int i = 0; i < count; i++)
                 {
                     PathUnit.Position pos;
@@ -760,8 +759,7 @@ namespace MetroTrainThroughMod
             // Save original values
             if (!originalConnectionClasses.ContainsKey(netInfo))
             {
-                ItemClass origConnClass = (netInfo.m_connectionClass != null) ? netInfo.m_connectionClass : netInfo.m_class;
-                originalConnectionClasses[netInfo] = origConnClass;
+                originalConnectionClasses[netInfo] = (netInfo.m_connectionClass != null) ? netInfo.m_connectionClass : netInfo.m_class;
             }
 
             // Patch NetInfo Lane flags
