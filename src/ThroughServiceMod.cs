@@ -1,6 +1,4 @@
 using ColossalFramework;
-using ColossalFramework.Globalization;
-using ColossalFramework.Plugins;
 using CitiesHarmony.API;
 using HarmonyLib;
 using ICities;

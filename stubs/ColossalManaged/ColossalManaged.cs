@@ -15,13 +15,3 @@ namespace ColossalFramework
         }
     }
 }
-
-namespace ColossalFramework.Globalization
-{
-    public static class Locale { }
-}
-
-namespace ColossalFramework.Plugins
-{
-    public static class PluginManager { }
-}
